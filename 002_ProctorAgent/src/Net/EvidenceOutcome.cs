@@ -1,0 +1,9 @@
+namespace Proctor.Agent.Net;
+
+using Proctor.Shared;
+
+/// <summary>
+/// What the evidence upload produced. <see cref="Ack"/> is meaningful only when
+/// <see cref="Outcome"/> is <see cref="EvidenceResult.Accepted"/>.
+/// </summary>
+public sealed record EvidenceOutcome(EvidenceResult Outcome, EvidenceAck? Ack);
