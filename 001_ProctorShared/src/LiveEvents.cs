@@ -12,7 +12,13 @@ public enum AgentCommandKind
     MapUpdate,
     LayoutUpdate,
     PickupUpdate,
-    DirectoryUpdate
+    DirectoryUpdate,
+    RefetchConfig,
+    Lock,
+    Unlock,
+    UploadSecurityLog,
+    EndSession,
+    ShutdownMachine,
+    Restart,
+    RefreshConfig
 }
-
-public sealed record AgentCommand(AgentCommandKind Kind);

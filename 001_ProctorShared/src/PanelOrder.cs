@@ -3,6 +3,16 @@ using System.Linq;
 
 namespace Proctor.Shared;
 
+/// <summary>What a panel slot holds.</summary>
+public enum PanelItemKind
+{
+    Site,
+    Tool,
+    Installed,
+    Picture,
+    Heading
+}
+
 /// <summary>
 /// Which slot a panel row fills: a site, a tool, an installed application, the Pictures card
 /// or a heading.

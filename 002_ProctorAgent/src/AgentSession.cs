@@ -66,7 +66,7 @@ public sealed class AgentSession : IAgentTransport, IAgentActions, IWorkTranspor
 
     public AgentSession(
         ProctorClient client, AgentOptions options, IPlatformServices platform, ILoggerFactory loggers,
-        LoginResponse login, string username, LabLocation location)
+        LoginResponse login, string username, LabRoom location)
     {
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(login);
@@ -178,12 +178,12 @@ public sealed class AgentSession : IAgentTransport, IAgentActions, IWorkTranspor
     /// <summary>
     /// With no browser attached yet this does nothing, and nothing is queued.
     /// </summary>
-    public Task OpenSiteAsync(string url, CancellationToken ct)
+    public Task OpenSiteAsync(string url, CancellationToken ct = default)
         => _browser is null ? Task.CompletedTask : _browser.NavigateAsync(url, ct);
 
     /// <summary>The student's own way back: Home returns to the exam-site entry point, not to whatever the
     /// window was sitting on when the student wandered off.</summary>
-    public Task GoHomeAsync(CancellationToken ct)
+    public Task GoHomeAsync(CancellationToken ct = default)
         => _browser is null || _homeUrl is null ? Task.CompletedTask : _browser.NavigateAsync(_homeUrl, ct);
 
     public void GoBack() => _browser?.GoBack();
@@ -714,7 +714,7 @@ public sealed class AgentSession : IAgentTransport, IAgentActions, IWorkTranspor
     }
 
     /// <summary>Hands the remaining evidence to the shutdown handler as the session ends.</summary>
-    public Task OnSessionEndingAsync(CancellationToken ct)
+    public Task OnSessionEndingAsync(CancellationToken ct = default)
     {
         // Same order as the clean exit: take the rows, then read the head.
         IReadOnlyList<EvidenceRow> all = _batcher.Take();
@@ -722,14 +722,14 @@ public sealed class AgentSession : IAgentTransport, IAgentActions, IWorkTranspor
     }
 
     /// <summary>One upload attempt; <c>null</c> means try again later, nothing has been lost.</summary>
-    public Task<WorkSnapshotResult?> UploadAsync(
+    public async Task<WorkSnapshotResult?> UploadAsync(
         Stream content, long sizeBytes, string sha256, int fileCount, CancellationToken ct)
-        => _client.UploadWorkAsync(_token, content, sizeBytes, sha256, fileCount, ct);
+        => await _client.UploadWorkAsync(_token, content, sizeBytes, sha256, fileCount, ct);
 
     /// <summary>
     /// Runs one of the lab's own tools from its shortcut. The launch is recorded in the evidence either way.
     /// </summary>
-    public async Task LaunchDesktopToolAsync(DesktopTool tool, CancellationToken ct)
+    public async Task LaunchDesktopToolAsync(DesktopTool tool, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(tool);
         // GetDirectoryName returns null for a root path, which becomes an empty working directory.

@@ -29,7 +29,7 @@ public static class Liveness
     /// Raised on the agent when a new resume note shows that another process
     /// resumed it. Carries who resumed it and how long it was away.
     /// </summary>
-    public static event EventHandler<(string Caller, TimeSpan Away)>? AgentSuspended;
+    public static event EventHandler<(string By, TimeSpan Frozen)>? AgentSuspended;
 
     /// <summary>
     /// Raised on the agent when the gap between its own beats is long enough for

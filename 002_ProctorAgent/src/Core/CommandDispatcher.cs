@@ -2,6 +2,18 @@ using Proctor.Shared;
 
 namespace Proctor.Agent.Core;
 
+/// <summary>What the staff's heartbeat commands ask the session to do.</summary>
+public interface IAgentActions
+{
+    Task RefetchConfigAsync(CancellationToken ct);
+    Task LockAsync(CancellationToken ct);
+    Task UnlockAsync(CancellationToken ct);
+    Task UploadSecurityLogAsync(CancellationToken ct);
+    Task EndSessionAsync(CancellationToken ct);
+    Task ShutdownMachineAsync(CancellationToken ct);
+    Task RestartAsync(CancellationToken ct);
+}
+
 // Walks the command list in order and does not re-raise a handler's failure, routing it to a
 // callback instead. One unreachable subsystem - the filter, the firewall - must not throw through
 // the heartbeat loop, which delivers commands; a command is an instruction, not a guarantee.

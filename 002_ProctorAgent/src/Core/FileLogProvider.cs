@@ -82,6 +82,9 @@ public sealed class FileLogProvider : IDisposable
             _category = category;
         }
 
+        // The log has no scopes: a scope's state would be written nowhere.
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
         // Information and up, and nothing below it: a support log answers "what did it do" without
         // the verbose categories filling it.
         public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Information;

@@ -69,6 +69,8 @@ public static class SingleInstance
     /// </summary>
     public static void AskRunningToShow()
     {
+        // Named events exist only on Windows; elsewhere there is no running copy to ask.
+        if (!OperatingSystem.IsWindows()) return;
         // When no copy is listening the event does not exist and the request is dropped without an
         // error.
         if (EventWaitHandle.TryOpenExisting(ShowEventName, out var show))
@@ -87,6 +89,8 @@ public static class SingleInstance
     /// </summary>
     public static void ListenForShow(Action show, CancellationToken ct)
     {
+        // Named events exist only on Windows; elsewhere nothing can ask.
+        if (!OperatingSystem.IsWindows()) return;
         // The event is created before the thread starts, so a request sent at any point after this
         // call is not lost. AutoReset means several quick requests before the wait can fold into
         // one show.

@@ -4,6 +4,18 @@ using Proctor.Shared;
 
 namespace Proctor.Agent.Core;
 
+/// <summary>Where a tool stands, as the panel shows it.</summary>
+public enum ToolStatus
+{
+    Absent,
+    Locked,
+    Corrupt,
+    Fetching,
+    Verifying,
+    Running,
+    Ready
+}
+
 /// <summary>
 /// One tool as the control window draws it. Flat strings and primitives, so there
 /// is nothing for whoever draws it to switch on but <see cref="Status"/>.

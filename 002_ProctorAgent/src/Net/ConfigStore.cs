@@ -23,7 +23,7 @@ public sealed class ConfigStore
         Rev: 0,
         Sites: [],
         Tools: [],
-        Modes: null);
+        Order: null);
 
     private readonly string _publicKeyBase64;
     private readonly Guid _eventId;

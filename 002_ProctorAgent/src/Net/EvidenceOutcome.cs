@@ -6,4 +6,12 @@ using Proctor.Shared;
 /// What the evidence upload produced. <see cref="Ack"/> is meaningful only when
 /// <see cref="Outcome"/> is <see cref="EvidenceResult.Accepted"/>.
 /// </summary>
+public enum EvidenceResult
+{
+    Accepted,
+    ChainBroken,
+    Unauthorized,
+    Retry
+}
+
 public sealed record EvidenceOutcome(EvidenceResult Outcome, EvidenceAck? Ack);

@@ -4,6 +4,14 @@ using System.Net;
 using System.Net.Http.Json;
 using Proctor.Shared;
 
+/// <summary>What the server made of one work snapshot upload.</summary>
+public enum WorkSnapshotResult
+{
+    Accepted,
+    TooLarge,
+    Failed
+}
+
 /// <summary>
 /// The agent's HTTPS client. Failures are mapped to the small outcome types the agent acts on,
 /// it never lets a transport exception escape, because the monitored machine has no UI worth
@@ -51,7 +59,7 @@ public sealed class ProctorClient(HttpClient http)
     }
 
     /// <summary>The labs to choose from, null when unreachable, which leaves a preset machine without its configured name.</summary>
-    public async Task<IReadOnlyList<LabRoom>?> RoomsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<LabRoom>?> RoomsAsync(CancellationToken ct = default)
     {
         try
         {

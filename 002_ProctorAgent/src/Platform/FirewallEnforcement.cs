@@ -3,6 +3,16 @@ using System.Collections.Generic;
 
 namespace Proctor.Agent.Platform;
 
+/// <summary>The kinds of change FirewallDrift reports.</summary>
+public enum FindingKind
+{
+    PolicyWeakened,
+    OwnRuleChanged,
+    RuleAdded,
+    RuleEnabled,
+    RuleChanged
+}
+
 /// <summary>What a post-session diff turned up.</summary>
 public sealed record FirewallFinding(
     FindingKind Kind,

@@ -378,6 +378,14 @@ public sealed partial class JournalFetcher
         return string.IsNullOrEmpty(cleaned) || cleaned.StartsWith('.') ? "journal" + cleaned : cleaned;
     }
 
+    /// <summary>
+    /// The staging name's hex: the SHA-256 of whatever the server sent as the hash, so the name
+    /// stays plain hex even when that text holds separators or dots. Lower-cased first, as
+    /// _verified ignores the hash's case.
+    /// </summary>
+    private static string Hex(string value) =>
+        Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value.ToLowerInvariant())));
+
     private static async Task<string> HashAsync(string path, CancellationToken ct)
     {
         await using FileStream stream = File.OpenRead(path);

@@ -2,6 +2,16 @@ using Proctor.Shared;
 
 namespace Proctor.Agent.Tools;
 
+public enum JournalStage
+{
+    None,
+    Downloading,
+    Ready,
+    Missing,
+    NoSpace,
+    Failed
+}
+
 // Where the journal stands: its stage, how far it has got, the folder it
 // works in and the files found there.
 public sealed record JournalState(

@@ -110,7 +110,7 @@ public sealed class ToolCatalogue
     /// The one thing the tools panel asks for. Fetch it if it is not here yet (showing where it has
     /// got to), then hand it to the launcher.
     /// </summary>
-    public async System.Threading.Tasks.Task<ToolStatus> EnsureAndLaunchAsync(ToolEntry entry, System.Threading.CancellationToken ct)
+    public async System.Threading.Tasks.Task<ToolStatus> EnsureAndLaunchAsync(ToolEntry entry, System.Threading.CancellationToken ct = default)
     {
         System.ArgumentNullException.ThrowIfNull(entry);
         if (!Available)

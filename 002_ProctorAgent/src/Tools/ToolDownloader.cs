@@ -5,6 +5,15 @@ using Proctor.Shared;
 
 namespace Proctor.Agent.Tools;
 
+/// <summary>How one fetch ended.</summary>
+public enum FetchResult
+{
+    Ok,
+    NoSpace,
+    Unreachable,
+    Corrupt
+}
+
 /// <summary>
 /// Gets a tool's zip and makes sure it is the zip the config asked for, before anything looks
 /// inside it.

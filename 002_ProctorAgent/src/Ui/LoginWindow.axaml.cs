@@ -4,12 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.Logging.Abstractions;
-using Proctor.Agent.Browser;
 using Proctor.Agent.Core;
-using Proctor.Agent.Lockdown;
 using Proctor.Agent.Net;
-using Proctor.Agent.Packaging;
-using Proctor.Agent.Safety;
 using Proctor.Shared;
 
 namespace Proctor.Agent.Ui;
@@ -22,7 +18,7 @@ public partial class LoginWindow : Window
     private readonly ProctorClient _client;
     private readonly string _besidePath;
     private readonly string _perUserPath;
-    private readonly LabLocation? _remembered;
+    private readonly LabRoom? _remembered;
 
     private IReadOnlyList<LabRoom> _rooms = [];
 
@@ -151,6 +147,55 @@ public partial class LoginWindow : Window
             Show(failure);
         }
     }
+
+    /// <summary>
+    /// One sign-in attempt. Returns what to tell the student when it did not work, null when it
+    /// did, in which case <see cref="SignedInSuccessfully"/> has been raised.
+    /// </summary>
+    private async Task<string?> AttemptLoginAsync(string username, string password, string room)
+    {
+        // A typed room comes with no campus choice of its own, so the remembered campus stands in.
+        var location = new LabRoom(CampusPicker.SelectedItem as string ?? _remembered?.Campus ?? "", room);
+        LoginResponse? response;
+        try
+        {
+            var request = new LoginRequest(
+                username, password, location.Campus, location.Room, AgentVersion,
+                WindowsUser: Environment.UserName,
+                BuildSha256: await IntegrityDigest.HashBinaryAsync(Environment.ProcessPath ?? "", CancellationToken.None));
+            response = await _client.LoginAsync(request, CancellationToken.None);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode is { } status)
+        {
+            return Refusal(status);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Cannot reach the exam server. Check the network cable, then tell your invigilator.";
+        }
+
+        if (response is null)
+        {
+            return "That student ID or password is not right. Check them and try again.";
+        }
+
+        LabLocationFile.Write(_perUserPath, location);
+        SignedInSuccessfully?.Invoke(this, new SignedIn(response, username, location));
+        return null;
+    }
+
+    /// <summary>What each refusal ProctorClient throws means for the student.</summary>
+    private static string Refusal(System.Net.HttpStatusCode status) => (int)status switch
+    {
+        429 => "Too many sign-in attempts. Wait a minute, then try again.",
+        409 => "You are already signed in on another machine. Tell your invigilator.",
+        412 => "This machine is not ready for the exam. Tell your invigilator.",
+        423 => "Your sign-in is locked for this exam. Tell your invigilator.",
+        426 => "This copy of the tool is out of date. Tell your invigilator.",
+        400 => "That room is not listed for this campus. Check your campus and room.",
+        403 => "An invigilator has to let you in. Put your hand up.",
+        _ => "The exam server refused the sign-in. Tell your invigilator.",
+    };
 
     private void Show(string message, bool error = true)
     {

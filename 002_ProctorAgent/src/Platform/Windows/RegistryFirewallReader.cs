@@ -48,15 +48,15 @@ public sealed class RegistryFirewallReader : IFirewallReader
 
         // Windows defaults EnableFirewall to on and DefaultOutboundAction to allow, so a profile
         // with neither value present is reported as enabled but not block-capable, true of every
-        // machine that has never been provisioned. IsProvisioned says which case this is, so
+        // machine that has never been provisioned. SetByPolicy says which case this is, so
         // the presentation can state it rather than implying someone adjusted the settings.
         var enabled = policyEnable ?? Dword(localKey, "EnableFirewall") ?? 1;
         // Only an outbound action of 1 counts as block-capable; a missing value falls back to 0,
         // i.e. allow.
         var blockCapable = (policyOutbound ?? Dword(localKey, "DefaultOutboundAction") ?? 0) == 1;
-        // IsProvisioned depends only on the policy values: local values alone never mark a profile
+        // SetByPolicy depends only on the policy values: local values alone never mark a profile
         // as provisioned.
-        return new ProfilePolicy(name, enabled != 0, blockCapable, IsProvisioned: policyEnable is not null || policyOutbound is not null);
+        return new ProfilePolicy(name, enabled != 0, blockCapable, SetByPolicy: policyEnable is not null || policyOutbound is not null);
     }
 
     private static int? Dword(RegistryKey? key, string value)

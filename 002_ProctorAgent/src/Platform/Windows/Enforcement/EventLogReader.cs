@@ -1,0 +1,93 @@
+namespace Proctor.Agent.Platform.Windows.Enforcement;
+
+using Core;
+using Microsoft.Extensions.Logging;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.Runtime.Versioning;
+using System.Text;
+
+/// <summary>
+/// The connections the lockdown blocked, as the Security log recorded them: the Filtering
+/// Platform's "connection blocked" event (5157), which NetshFirewall's auditing switches on.
+/// </summary>
+[SupportedOSPlatform("windows")]
+public sealed class EventLogReader(ILogger log) : ISecurityLog
+{
+    private static readonly string Wevtutil = Path.Combine(Environment.SystemDirectory, "wevtutil.exe");
+
+    /// <summary>
+    /// The events from <paramref name="from"/> up to, not including, <paramref name="to"/>, as
+    /// text; empty when there are none or the log could not be read.
+    /// </summary>
+    public async Task<string> ExportAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct)
+    {
+        if (to <= from)
+        {
+            return "";
+        }
+
+        // The window is half-open, so back-to-back exports never carry the same event twice.
+        var query = string.Create(CultureInfo.InvariantCulture,
+            $"*[System[Provider[@Name='Microsoft-Windows-Security-Auditing'] and (EventID=5157) and TimeCreated[@SystemTime>='{Utc(from)}' and @SystemTime<'{Utc(to)}']]]");
+
+        var startInfo = new ProcessStartInfo(Wevtutil)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            // /uni:true has wevtutil write UTF-16, so an application path with letters outside the
+            // console code page survives.
+            StandardOutputEncoding = Encoding.Unicode,
+            StandardErrorEncoding = Encoding.Unicode,
+        };
+        foreach (var argument in new[] { "qe", "Security", "/q:" + query, "/f:text", "/uni:true" })
+        {
+            startInfo.ArgumentList.Add(argument);
+        }
+
+        Process? process;
+        try
+        {
+            process = Process.Start(startInfo);
+        }
+        catch (Win32Exception e)
+        {
+            log.LogWarning(e, "Could not start wevtutil to read the Security log");
+            return "";
+        }
+
+        if (process is null)
+        {
+            log.LogWarning("wevtutil did not start; the Security log was not read");
+            return "";
+        }
+
+        using (process)
+        {
+            // Registered the moment it spawns, so the guardian's sweep never closes it.
+            AgentChildren.Add(process.Id);
+            var output = process.StandardOutput.ReadToEndAsync(ct);
+            var error = process.StandardError.ReadToEndAsync(ct);
+            await process.WaitForExitAsync(ct);
+            var text = await output;
+            var problem = await error;
+
+            // Reading the Security log takes an administrator or the Event Log Readers group; a
+            // refusal is worth a line in the log, not a failed upload.
+            if (process.ExitCode != 0)
+            {
+                log.LogWarning("wevtutil could not read the Security log ({ExitCode}): {Error}", process.ExitCode, (problem + text).Trim());
+                return "";
+            }
+
+            return string.IsNullOrWhiteSpace(text) ? "" : text;
+        }
+    }
+
+    /// <summary>The form the event log's XPath compares SystemTime with: UTC, milliseconds.</summary>
+    private static string Utc(DateTimeOffset at)
+        => at.UtcDateTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'", CultureInfo.InvariantCulture);
+}
