@@ -212,12 +212,12 @@ public class SessionTests
         using (var stop = new CancellationTokenSource())
         {
             var running = backup.RunAsync(stop.Token);
-            while (latest is null) await Task.Delay(20);
+            for (var i = 0; latest is null && i < 500; i++) await Task.Delay(20);
             await stop.CancelAsync();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
         }
         Assert.Equal([""], messages);
-        using (var zip = new ZipArchive(new MemoryStream(latest)))
+        using (var zip = new ZipArchive(new MemoryStream(Assert.IsType<byte[]>(latest))))
         {
             Assert.Equal("notes/flag.txt", Assert.Single(zip.Entries).FullName);
         }

@@ -1,9 +1,6 @@
 namespace Proctor.Agent.Platform.Windows.Enforcement;
 
-using Core;
 using Microsoft.Extensions.Logging;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.Versioning;
 using System.Text;
@@ -32,59 +29,20 @@ public sealed class EventLogReader(ILogger log) : ISecurityLog
         var query = string.Create(CultureInfo.InvariantCulture,
             $"*[System[Provider[@Name='Microsoft-Windows-Security-Auditing'] and (EventID=5157) and TimeCreated[@SystemTime>='{Utc(from)}' and @SystemTime<'{Utc(to)}']]]");
 
-        var startInfo = new ProcessStartInfo(Wevtutil)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            // /uni:true has wevtutil write UTF-16, so an application path with letters outside the
-            // console code page survives.
-            StandardOutputEncoding = Encoding.Unicode,
-            StandardErrorEncoding = Encoding.Unicode,
-        };
-        foreach (var argument in new[] { "qe", "Security", "/q:" + query, "/f:text", "/uni:true" })
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
+        // /uni:true has wevtutil write UTF-16, so an application path with letters outside the
+        // console code page survives.
+        var (exitCode, text) = await SystemTool.RunAsync(
+            Wevtutil, ["qe", "Security", "/q:" + query, "/f:text", "/uni:true"], ct, Encoding.Unicode);
 
-        Process? process;
-        try
+        // Reading the Security log takes an administrator or the Event Log Readers group; a
+        // refusal is worth a line in the log, not a failed upload.
+        if (exitCode != 0)
         {
-            process = Process.Start(startInfo);
-        }
-        catch (Win32Exception e)
-        {
-            log.LogWarning(e, "Could not start wevtutil to read the Security log");
+            log.LogWarning("wevtutil could not read the Security log ({ExitCode}): {Error}", exitCode, text);
             return "";
         }
 
-        if (process is null)
-        {
-            log.LogWarning("wevtutil did not start; the Security log was not read");
-            return "";
-        }
-
-        using (process)
-        {
-            // Registered the moment it spawns, so the guardian's sweep never closes it.
-            AgentChildren.Add(process.Id);
-            var output = process.StandardOutput.ReadToEndAsync(ct);
-            var error = process.StandardError.ReadToEndAsync(ct);
-            await process.WaitForExitAsync(ct);
-            var text = await output;
-            var problem = await error;
-
-            // Reading the Security log takes an administrator or the Event Log Readers group; a
-            // refusal is worth a line in the log, not a failed upload.
-            if (process.ExitCode != 0)
-            {
-                log.LogWarning("wevtutil could not read the Security log ({ExitCode}): {Error}", process.ExitCode, (problem + text).Trim());
-                return "";
-            }
-
-            return string.IsNullOrWhiteSpace(text) ? "" : text;
-        }
+        return text;
     }
 
     /// <summary>The form the event log's XPath compares SystemTime with: UTC, milliseconds.</summary>

@@ -1,10 +1,7 @@
 namespace Proctor.Agent.Platform.Windows.Enforcement;
 
-using Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.Versioning;
 using System.Security;
@@ -49,7 +46,7 @@ public sealed class KeepAliveTask(ILogger log)
         {
             // UTF-16 with its byte order mark, as the XML declaration says.
             await File.WriteAllTextAsync(file, xml, Encoding.Unicode, ct);
-            var (exitCode, output) = await SchtasksAsync(["/Create", "/TN", TaskName, "/XML", file, "/F"], ct);
+            var (exitCode, output) = await SystemTool.RunAsync(Schtasks, ["/Create", "/TN", TaskName, "/XML", file, "/F"], ct);
             if (exitCode != 0)
             {
                 throw new InvalidOperationException(
@@ -78,7 +75,7 @@ public sealed class KeepAliveTask(ILogger log)
     /// </summary>
     public async Task RemoveAsync(CancellationToken ct)
     {
-        var (exitCode, output) = await SchtasksAsync(["/Delete", "/TN", TaskName, "/F"], ct);
+        var (exitCode, output) = await SystemTool.RunAsync(Schtasks, ["/Delete", "/TN", TaskName, "/F"], ct);
         if (exitCode == 0 || IsPresent() == false)
         {
             log.LogInformation("Keep-alive task removed");
@@ -106,47 +103,6 @@ public sealed class KeepAliveTask(ILogger log)
         catch (Exception e) when (e is SecurityException or UnauthorizedAccessException or IOException)
         {
             return null;
-        }
-    }
-
-    private static async Task<(int ExitCode, string Output)> SchtasksAsync(IReadOnlyList<string> arguments, CancellationToken ct)
-    {
-        var startInfo = new ProcessStartInfo(Schtasks)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        // ArgumentList, so a temp path with spaces reaches schtasks as one argument.
-        foreach (var argument in arguments)
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        Process? process;
-        try
-        {
-            process = Process.Start(startInfo);
-        }
-        catch (Win32Exception e)
-        {
-            return (-1, e.Message);
-        }
-
-        if (process is null)
-        {
-            return (-1, "schtasks did not start");
-        }
-
-        using (process)
-        {
-            // Registered the moment it spawns, so the guardian's sweep never closes it.
-            AgentChildren.Add(process.Id);
-            var output = process.StandardOutput.ReadToEndAsync(ct);
-            var error = process.StandardError.ReadToEndAsync(ct);
-            await process.WaitForExitAsync(ct);
-            return (process.ExitCode, ((await output) + (await error)).Trim());
         }
     }
 }

@@ -1,9 +1,6 @@
 namespace Proctor.Agent.Platform.Windows.Enforcement;
 
-using Core;
 using Microsoft.Extensions.Logging;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
@@ -57,7 +54,7 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
     {
         // Failures only: a blocked connection is what the Security log is read for, and auditing
         // every permitted one would fill it within the hour.
-        var (exitCode, output) = await RunAsync(
+        var (exitCode, output) = await SystemTool.RunAsync(
             Auditpol, ["/set", "/subcategory:" + FilteringPlatformConnection, "/failure:enable"], ct);
         if (exitCode != 0)
         {
@@ -215,7 +212,7 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
         var profiles = new List<ProfileBefore>();
         foreach (var profile in snapshot.Profiles)
         {
-            var (exitCode, output) = await RunAsync(Netsh, ["advfirewall", "show", ProfileFor(profile.Profile), "firewallpolicy"], ct);
+            var (exitCode, output) = await SystemTool.RunAsync(Netsh, ["advfirewall", "show", ProfileFor(profile.Profile), "firewallpolicy"], ct);
             var policy = exitCode == 0 ? PolicyText.Match(output) : Match.Empty;
             // Unreadable, it falls back to Windows' default inbound and to what the reader saw of
             // outbound.
@@ -351,13 +348,13 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
     /// <summary>Every rule by that name. netsh fails when there is none, which is not a failure here.</summary>
     private async Task DeleteRuleAsync(string name, CancellationToken ct)
     {
-        var (exitCode, output) = await RunAsync(Netsh, ["advfirewall", "firewall", "delete", "rule", "name=" + name], ct);
+        var (exitCode, output) = await SystemTool.RunAsync(Netsh, ["advfirewall", "firewall", "delete", "rule", "name=" + name], ct);
         log.LogDebug("netsh delete rule {Name} ({ExitCode}): {Output}", name, exitCode, output);
     }
 
     private async Task<bool> NetshAsync(IReadOnlyList<string> arguments, CancellationToken ct)
     {
-        var (exitCode, output) = await RunAsync(Netsh, arguments, ct);
+        var (exitCode, output) = await SystemTool.RunAsync(Netsh, arguments, ct);
         if (exitCode != 0)
         {
             log.LogWarning("netsh {Arguments} failed ({ExitCode}): {Output}", string.Join(' ', arguments), exitCode, output);
@@ -377,52 +374,6 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
         if (!await step)
         {
             throw new InvalidOperationException("Could not " + what + "; netsh refused (see the agent log).");
-        }
-    }
-
-    /// <summary>
-    /// Runs a system tool to its end and returns its exit code and everything it printed. A tool
-    /// that cannot be started gives -1 and the reason, like any other failure.
-    /// </summary>
-    private static async Task<(int ExitCode, string Output)> RunAsync(string exe, IReadOnlyList<string> arguments, CancellationToken ct)
-    {
-        var startInfo = new ProcessStartInfo(exe)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        // ArgumentList, so a program path with spaces reaches netsh as one name=value token.
-        foreach (var argument in arguments)
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        Process? process;
-        try
-        {
-            process = Process.Start(startInfo);
-        }
-        catch (Win32Exception e)
-        {
-            return (-1, e.Message);
-        }
-
-        if (process is null)
-        {
-            return (-1, exe + " did not start");
-        }
-
-        using (process)
-        {
-            // Registered the moment it spawns, so the guardian's sweep never closes it.
-            AgentChildren.Add(process.Id);
-            // Both streams are drained while waiting, so a tool that fills one cannot block on it.
-            var output = process.StandardOutput.ReadToEndAsync(ct);
-            var error = process.StandardError.ReadToEndAsync(ct);
-            await process.WaitForExitAsync(ct);
-            return (process.ExitCode, ((await output) + (await error)).Trim());
         }
     }
 
