@@ -61,12 +61,27 @@ public class ToolTests
         Assert.True(await catalogue.InitialiseAsync(CancellationToken.None));
         Assert.Equal(ToolStatus.Absent, Assert.Single(catalogue.Views(config)).Status);
 
-        Assert.Equal(ToolStatus.Running, await catalogue.EnsureAndLaunchAsync(tool));
+        // The download's progress reports (posted with the value as their state) are held until the
+        // fetch has ended, as a busy UI thread or thread pool can deliver them late.
+        var held = new HeldProgress();
+        var before = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(held);
+        try
+        {
+            Assert.Equal(ToolStatus.Running, await catalogue.EnsureAndLaunchAsync(tool));
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(before);
+        }
+        Assert.NotEmpty(held.Reports);
+        foreach (var (report, value) in held.Reports) report(value);
         var (id, path, folder) = Assert.Single(launcher.Launched);
         Assert.Equal("cyberchef", id);
         Assert.Equal(Path.Combine(folder, "bin", "run.sh"), path);
         Assert.Equal("echo hi", await File.ReadAllTextAsync(path));
-        Assert.Equal(ToolStatus.Running, Assert.Single(catalogue.Views(config)).Status);
+        var view = Assert.Single(catalogue.Views(config));
+        Assert.Equal((ToolStatus.Running, 0d), (view.Status, view.Progress));
         Assert.Contains(evidence.Take(), r => r.PayloadJson.Contains("toolLaunched", StringComparison.Ordinal));
     }
 
@@ -221,6 +236,17 @@ public class ToolTests
         => root.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
 
     /// <summary>The test's launcher: what the catalogue asked it to start.</summary>
+    private sealed class HeldProgress : SynchronizationContext
+    {
+        public System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Report, object? Value)> Reports { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            if (state is double) Reports.Enqueue((d, state));
+            else base.Post(d, state);
+        }
+    }
+
     private sealed class Launcher : IToolLauncher
     {
         public List<(string Id, string Path, string Folder)> Launched { get; } = [];

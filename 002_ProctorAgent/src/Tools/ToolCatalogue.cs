@@ -287,8 +287,9 @@ public sealed class ToolCatalogue
             try
             {
                 // Progress callbacks may arrive on a captured context after FetchAsync has moved
-                // on; the finally below removes the entry, and each report raises Changed.
-                var progress = new System.Progress<double>(p => { _progress[entry.Id] = p; Raise(); });
+                // on, even after the finally below has removed the entry; a report only updates an
+                // entry that is still there, so a late one cannot bring the bar back.
+                var progress = new System.Progress<double>(p => { if (_progress.TryGetValue(entry.Id, out var was) && _progress.TryUpdate(entry.Id, p, was)) Raise(); });
                 var fetched = await _downloader.FetchAsync(entry, _bundleBaseUrl, progress, ct);
                 if (fetched is FetchResult.Corrupt)
                 {
