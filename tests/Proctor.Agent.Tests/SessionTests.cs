@@ -243,6 +243,14 @@ public class SessionTests
         Assert.Equal(WorkFolder.OverCapMessage(51L * 1024 * 1024), await told.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         await stop.CancelAsync();
         Assert.Empty(handler.To("/work/snapshot"));
+
+        // With the large file gone the folder is what was last sent again, and the next round clears the message.
+        File.Delete(Path.Combine(work, "capture.pcap"));
+        told = new TaskCompletionSource<string>();
+        using var again = new CancellationTokenSource();
+        _ = backup.RunAsync(again.Token);
+        Assert.Equal("", await told.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await again.CancelAsync();
     }
 
     [AvaloniaFact]

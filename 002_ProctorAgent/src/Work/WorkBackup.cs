@@ -48,7 +48,8 @@ public sealed class WorkBackup(string folder, IWorkTransport transport, Evidence
     {
         var files = WorkFolder.Enumerate(folder).ToList();
         var print = WorkFolder.Fingerprint(files);
-        if (print == _sent) return;
+        // Back to what was last accepted, so under the cap: an over-the-cap message no longer holds.
+        if (print == _sent) { Message?.Invoke(this, ""); return; }
         if (WorkFolder.IsOverCap(print.TotalBytes))
         {
             Message?.Invoke(this, WorkFolder.OverCapMessage(print.TotalBytes));
