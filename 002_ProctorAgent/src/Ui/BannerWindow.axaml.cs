@@ -38,8 +38,9 @@ public partial class BannerWindow : Window
 
         Closing += (_, e) =>
         {
-            // Stopping the timer here keeps its ticks from touching a closed window.
-            if (AllowClose) _topmostTimer.Stop();
+            // Stopping the timer here keeps its ticks from touching a closed window. The strip is
+            // given back here too, while the window still has its handle; by Closed it is gone.
+            if (AllowClose) { _topmostTimer.Stop(); ReleaseStrip(); }
             else e.Cancel = true;  // locked until the agent explicitly closes it
         };
 
@@ -47,7 +48,6 @@ public partial class BannerWindow : Window
 
         // Reserve the strip once there's a real window handle to register the appbar with.
         Opened += (_, _) => ReserveStrip();
-        Closed += (_, _) => ReleaseStrip();
     }
 
     private void ReserveStrip()
