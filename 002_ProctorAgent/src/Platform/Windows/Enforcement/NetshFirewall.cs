@@ -36,6 +36,14 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
         @"\b(BlockInboundAlways|BlockInbound|AllowInbound|NotConfigured)\s*,\s*(AllowOutbound|BlockOutbound|NotConfigured)\b",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
+    /// <summary>
+    /// The profiles as the exam's first lockdown found them, one "profile, on, policy" line each.
+    /// A restart, a relaunch or the keep-alive task locks down again in a new process, over a
+    /// firewall that is already locked; the removal must still put back the machine's own.
+    /// </summary>
+    private static readonly string BeforeFile = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProctorAgent", "firewall-before.txt");
+
     /// <summary>Keeps a repair from running into the removal at the end of the session.</summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
 
@@ -73,11 +81,16 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
         await _gate.WaitAsync(ct);
         try
         {
-            // A second lockdown in the same run must not take the first one's blocking for the way
-            // the machine was.
+            // A second lockdown, in this run or a later one of the same exam, must not take the
+            // first one's blocking for the way the machine was.
             if (_applied is null)
             {
-                _before = await ReadProfilesAsync(reader.Read(), ct);
+                _before = ReadSavedProfiles();
+                if (_before.Count == 0)
+                {
+                    _before = await ReadProfilesAsync(reader.Read(), ct);
+                    SaveProfiles(_before);
+                }
             }
 
             // Set before anything is written, so a lockdown that fails halfway is still undone by
@@ -180,6 +193,16 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
                 await DeleteRuleAsync(name, ct);
             }
 
+            // The machine has its own back, so the next exam's lockdown reads it afresh.
+            try
+            {
+                File.Delete(BeforeFile);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                log.LogWarning("Could not delete {File}: {Message}", BeforeFile, e.Message);
+            }
+
             _applied = null;
             _baseline = null;
             log.LogInformation("Lockdown removed");
@@ -223,6 +246,46 @@ public sealed class NetshFirewall(ILogger log, IFirewallReader reader) : IFirewa
         }
 
         return profiles;
+    }
+
+    /// <summary>Absent, unreadable or not in netsh's words, the file counts as no saved state.</summary>
+    private static IReadOnlyList<ProfileBefore> ReadSavedProfiles()
+    {
+        try
+        {
+            var profiles = new List<ProfileBefore>();
+            foreach (var line in File.Exists(BeforeFile) ? File.ReadAllLines(BeforeFile) : [])
+            {
+                var parts = line.Split('\t');
+                var policy = parts.Length == 3 ? PolicyText.Match(parts[2]) : Match.Empty;
+                if (!policy.Success || !bool.TryParse(parts[1], out var on))
+                {
+                    return [];
+                }
+
+                profiles.Add(new ProfileBefore(parts[0], on, policy.Groups[1].Value.ToLowerInvariant(), policy.Groups[2].Value.ToLowerInvariant()));
+            }
+
+            return profiles;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
+
+    private void SaveProfiles(IReadOnlyList<ProfileBefore> profiles)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(BeforeFile)!);
+            File.WriteAllLines(BeforeFile, profiles.Select(p => string.Join('\t', p.Profile, p.FirewallOn.ToString(CultureInfo.InvariantCulture), p.Inbound + "," + p.Outbound)));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // This process still puts the profiles back; only a later one would not know them.
+            log.LogWarning("Could not save the firewall profiles to {File}: {Message}", BeforeFile, e.Message);
+        }
     }
 
     private async Task<bool> RepairAsync(FirewallFinding finding, FirewallSnapshot baseline, FirewallSnapshot now, CancellationToken ct)
