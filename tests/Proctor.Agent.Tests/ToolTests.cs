@@ -235,7 +235,7 @@ public class ToolTests
     private static List<string> Texts(Control root)
         => root.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
 
-    /// <summary>The test's launcher: what the catalogue asked it to start.</summary>
+    /// <summary>Holds the download's progress reports for the test to deliver; everything else runs as usual.</summary>
     private sealed class HeldProgress : SynchronizationContext
     {
         public System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Report, object? Value)> Reports { get; } = new();
@@ -247,6 +247,7 @@ public class ToolTests
         }
     }
 
+    /// <summary>The test's launcher: what the catalogue asked it to start.</summary>
     private sealed class Launcher : IToolLauncher
     {
         public List<(string Id, string Path, string Folder)> Launched { get; } = [];
