@@ -96,15 +96,21 @@ public class SessionTests
     public async Task Evidence_goes_up_chained_with_the_heartbeat_and_stops_for_good_on_a_broken_chain()
     {
         var refuse = false;
-        var handler = new Handler(r => r.Path switch
+        var uploads = 0;
+        var batcher = new EvidenceBatcher(new string('0', 64));
+        var handler = new Handler(r =>
         {
-            "/hb" => TestKit.Json(new HeartbeatResponse(SessionState.Secure, 0, End, 60, []), ProctorJsonContext.Default.HeartbeatResponse),
-            "/ev" when refuse => new HttpResponseMessage(HttpStatusCode.Conflict),
-            "/ev" => Ack(r),
-            _ => new HttpResponseMessage(HttpStatusCode.NotFound),
+            // An event recorded while the first batch is on its way, old enough for the next beat to flush.
+            if (r.Path == "/ev" && uploads++ == 0) batcher.Add(DateTimeOffset.UtcNow.AddMinutes(-1), EvidenceKind.Activity, "{}");
+            return r.Path switch
+            {
+                "/hb" => TestKit.Json(new HeartbeatResponse(SessionState.Secure, 0, End, 60, []), ProctorJsonContext.Default.HeartbeatResponse),
+                "/ev" when refuse => new HttpResponseMessage(HttpStatusCode.Conflict),
+                "/ev" => Ack(r),
+                _ => new HttpResponseMessage(HttpStatusCode.NotFound),
+            };
         });
         await using var session = TestKit.Session(handler, TestKit.TempFolder());
-        var batcher = new EvidenceBatcher(new string('0', 64));
         var loop = new AgentLoop(session, batcher, "a1234567", "Sam Rivera", "B2.14");
         for (var i = 0; i < 100; i++) batcher.Add(DateTimeOffset.UtcNow, EvidenceKind.Activity, EvidencePayload.Of(("n", i.ToString(System.Globalization.CultureInfo.InvariantCulture))));
 
@@ -114,7 +120,13 @@ public class SessionTests
         Assert.Equal(new string('0', 64), sent[0].PrevHash);
         Assert.All(sent.Skip(1), (row, i) => Assert.Equal(sent[i].ChainHash, row.PrevHash));
         Assert.All(sent, row => Assert.Equal(EvidenceChain.ComputeHash(row.At, row.Kind, row.PayloadJson, row.PrevHash), row.ChainHash));
-        Assert.Equal(sent[^1].ChainHash, batcher.Head);
+
+        // The server acknowledged the first batch only, yet what came during the upload goes on the chain.
+        batcher.Add(DateTimeOffset.UtcNow, EvidenceKind.Activity, "{}");
+        await loop.TickAsync("token-1", CancellationToken.None);
+        var next = System.Text.Json.JsonSerializer.Deserialize(handler.To("/ev")[1].Text, ProctorJsonContext.Default.EvidenceBatch)!.Rows;
+        Assert.Equal([sent[^1].ChainHash, next[0].ChainHash], next.Select(row => row.PrevHash));
+        Assert.Equal(next[^1].ChainHash, batcher.Head);
 
         refuse = true;
         for (var i = 0; i < 100; i++) batcher.Add(DateTimeOffset.UtcNow, EvidenceKind.Activity, "{}");

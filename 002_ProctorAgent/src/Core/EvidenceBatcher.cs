@@ -81,8 +81,9 @@ public sealed class EvidenceBatcher
         lock (_gate)
         {
             _inFlight.Clear();
-            // The head comes from the server's reply, not from the last row sent.
-            _head = newHead;
+            // The head comes from the server's reply, not from the last row sent, unless rows were
+            // added during the upload: those already chain on from the rows sent, and so must the next.
+            if (_pending.Count == 0) _head = newHead;
             // Rows added during the upload become the age basis for the next flush.
             _oldest = _pending.Count > 0 ? _pending[0].At : null;
         }
