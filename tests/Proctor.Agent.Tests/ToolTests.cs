@@ -172,6 +172,11 @@ public class ToolTests
         Assert.Contains("zz last", Texts(gallery));
         Assert.DoesNotContain("Nmap flags", Texts(gallery));
 
+        // A config that drops the group takes the picture on screen with it.
+        config = config with { Tools = [locked] };
+        gallery.Reload();
+        Assert.DoesNotContain("SHEETS: Nmap flags", Texts(gallery));
+
         // A picture tool's row opens the picture viewer rather than launching anything.
         PictureRequest? request = null;
         catalogue.PictureRequested += (_, r) => request = r;

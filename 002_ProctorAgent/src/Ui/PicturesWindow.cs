@@ -86,6 +86,12 @@ public sealed class PicturesWindow : Avalonia.Controls.Window
 		_loading = new CancellationTokenSource();
 		var ct = _loading.Token;
 		var groups = Groups();
+		// The picture on screen goes too when the new config removes or locks its group.
+		if (_selected is { } sel && !groups.Any(g => g.Id == sel.Group.Id && g.Enabled))
+		{
+			_selected = null;
+			_view.Show(null, "Pick a cheatsheet from the list.");
+		}
 		_files.Clear();
 		Render();
 		// Each group is looked up in turn, and the list is redrawn as each one arrives.
