@@ -16,7 +16,8 @@ public sealed class EventLogReader(ILogger log) : ISecurityLog
 
     /// <summary>
     /// The events from <paramref name="from"/> up to, not including, <paramref name="to"/>, as
-    /// text; empty when there are none or the log could not be read.
+    /// text; empty when there are none. A log that could not be read throws, so the caller keeps
+    /// its window for the next upload.
     /// </summary>
     public async Task<string> ExportAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct)
     {
@@ -35,11 +36,11 @@ public sealed class EventLogReader(ILogger log) : ISecurityLog
             Wevtutil, ["qe", "Security", "/q:" + query, "/f:text", "/uni:true"], ct, Encoding.Unicode);
 
         // Reading the Security log takes an administrator or the Event Log Readers group; a
-        // refusal is worth a line in the log, not a failed upload.
+        // refusal fails the upload, which the command's failure records.
         if (exitCode != 0)
         {
             log.LogWarning("wevtutil could not read the Security log ({ExitCode}): {Error}", exitCode, text);
-            return "";
+            throw new IOException(string.Create(CultureInfo.InvariantCulture, $"wevtutil could not read the Security log ({exitCode})"));
         }
 
         return text;
