@@ -294,6 +294,9 @@ public class SessionTests
         var attempts = 0;
         window.CloseAttempted += (_, _) => attempts++;
         window.Show();
+        window.SetLoadingStep("Opening the challenges.");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Opening the challenges.", window.FindControl<Avalonia.Controls.TextBlock>("LoadingStep")!.Text);
         window.Close();
         Assert.True(window.IsVisible);
         Assert.Equal(Avalonia.Controls.WindowState.Minimized, window.WindowState);

@@ -13,8 +13,6 @@ namespace Proctor.Agent.Ui;
 // close attempt is just an event.
 public partial class WorkbenchWindow : Window
 {
-    string _location = "";
-
     public bool AllowClose { get; set; }
 
     public event System.EventHandler? RestartClicked;
@@ -66,12 +64,9 @@ public partial class WorkbenchWindow : Window
     // The browser goes in HERE, beside the panel list.
     public Border BrowserSurface => BrowserHost;
 
-    /// <summary>
-    /// The step is stored only; the card's text changes only through SetLoadingStall.
-    /// </summary>
-    string CurrentLoadingStep { set => _location = value; }
-
-    public void SetLoadingStep(string step) => CurrentLoadingStep = step;
+    // The cover says which step the agent is on. Posted to the UI thread, so these calls may come
+    // from any thread.
+    public void SetLoadingStep(string step) => Dispatcher.UIThread.Post(() => LoadingStep.Text = step);
 
     // The reassurance is for the slow spell, not for a failure. Once the
     // Restart button is showing, a card that still says to wait is carrying
