@@ -73,10 +73,10 @@ public sealed class AgentLoop
             // the new value.
             if (response.ConfigRev > ConfigRev && RefreshConfig is { } refresh)
             {
-                // Cancellation propagates out of the beat. Any other refresh error is recorded as
-                // evidence and the beat goes on to the flush.
+                // The loop's cancellation propagates out of the beat. Any other refresh error, a
+                // timeout included, is recorded as evidence and the beat goes on to the flush.
                 try { await refresh(response.ConfigRev, ct); }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 { RecordFailure(new AgentCommand(AgentCommandKind.RefreshConfig, null), ex); }
             }
         }

@@ -25,6 +25,9 @@ public static class Liveness
     /// </summary>
     private static readonly TimeSpan Loop = TimeSpan.FromMilliseconds(250);
 
+    /// <summary>Set by <see cref="AgentExiting"/>, which only the agent calls.</summary>
+    private static volatile bool _exiting;
+
     /// <summary>
     /// Raised on the agent when a new resume note shows that another process
     /// resumed it. Carries who resumed it and how long it was away.
@@ -55,7 +58,8 @@ public static class Liveness
         using var board = LivenessBoard.Open();
         if (board is null) return;
         // A zero pid never passes IsSuspendedCopy, so a partner reading this slot will not try to
-        // resume an agent that has gone.
+        // resume an agent that has gone. The beat loop no longer writes the pid back.
+        _exiting = true;
         board.Write(LivenessBoard.AgentPid, 0);
     }
 
@@ -136,9 +140,9 @@ public static class Liveness
             last = now;
 
             board.Write(myBeat, now);
-            // The pid is rewritten every beat, not only at startup. A slot cleared by
-            // AgentExiting, or taken by a relaunch, is restored on the next beat.
-            board.Write(myPid, Environment.ProcessId);
+            // The pid is rewritten every beat, not only at startup, so a slot taken by a relaunch
+            // is restored on the next beat; a slot cleared by AgentExiting stays cleared.
+            if (!_exiting) board.Write(myPid, Environment.ProcessId);
 
             try
             {

@@ -123,7 +123,7 @@ public class PlatformTests
         await CommandDispatcher.DispatchAsync(commands, actions, (c, _) => failed.Add(c.Kind), CancellationToken.None);
 
         Assert.Equal(["RefetchConfig", "Lock", "Unlock", "UploadSecurityLog", "EndSession", "ShutdownMachine", "Restart"], actions.Done);
-        Assert.Equal([AgentCommandKind.Lock], failed);
+        Assert.Equal([AgentCommandKind.Lock, AgentCommandKind.Unlock], failed);
         using var cancelled = new CancellationTokenSource();
         await cancelled.CancelAsync();
         await Assert.ThrowsAsync<OperationCanceledException>(() => CommandDispatcher.DispatchAsync(commands, actions, null, cancelled.Token));
@@ -146,7 +146,8 @@ public class PlatformTests
         private Task Do(string what)
         {
             Done.Add(what);
-            return what == "Lock" ? Task.FromException(new HttpRequestException("down", null, HttpStatusCode.BadGateway)) : Task.CompletedTask;
+            return what == "Lock" ? Task.FromException(new HttpRequestException("down", null, HttpStatusCode.BadGateway))
+                : what == "Unlock" ? Task.FromException(new TaskCanceledException("timed out")) : Task.CompletedTask;
         }
 
         public Task RefetchConfigAsync(CancellationToken ct) => Do("RefetchConfig");

@@ -216,6 +216,9 @@ public class ToolTests
         Assert.Equal("week 1 notes", await File.ReadAllTextAsync(Path.Combine(folder, "notes.txt")));
         Assert.Equal($"Your journal is in {folder}.", panel.FindControl<TextBlock>("JournalText")!.Text);
         Assert.True(panel.FindControl<Button>("JournalButton")!.IsEnabled);
+        // A later start finds the copy held open by an editor: that pass fails, to be retried.
+        await using (new FileStream(Path.Combine(folder, "notes.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Equal(JournalStage.Failed, await new JournalFetcher(new HttpClient(handler), folder, _ => Task.FromResult(list), _ => true, evidence).TryOnceAsync(CancellationToken.None));
 
         list = new JournalList(true, [new JournalFileLink("bad.txt", "https://files.test/j/bad.txt", new string('a', 64), 8)]);
         Assert.Equal(JournalStage.Failed, await fetcher.TryOnceAsync(CancellationToken.None));

@@ -48,10 +48,10 @@ public static class CommandDispatcher
                     _ => Task.CompletedTask
                 });
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // Cancellation is re-raised so the heartbeat loop can stop; only real handler
-                // failures go to onError.
+                // The loop's own cancellation is re-raised so the heartbeat loop can stop; a
+                // handler's timeout, like any other handler failure, goes to onError.
                 throw;
             }
             catch (Exception e)

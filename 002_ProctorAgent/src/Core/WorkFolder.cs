@@ -69,9 +69,9 @@ public static class WorkFolder
         IEnumerable<string> names;
         try
         {
-            // EnumerateFiles is lazy, so an error met while walking further in is not caught by
-            // this try and reaches whoever is iterating.
-            names = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories);
+            // EnumerateFiles is lazy, so a folder it cannot enter further in is skipped by
+            // IgnoreInaccessible rather than caught here; no attributes are skipped.
+            names = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

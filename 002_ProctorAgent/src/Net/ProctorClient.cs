@@ -88,7 +88,7 @@ public sealed class ProctorClient(HttpClient http)
             }
             return await response.Content.ReadFromJsonAsync<HeartbeatResponse>(ProctorJsonContext.Default.HeartbeatResponse, ct);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
         {
             return null;
         }
@@ -123,7 +123,7 @@ public sealed class ProctorClient(HttpClient http)
             var ack = await response.Content.ReadFromJsonAsync<EvidenceAck>(ProctorJsonContext.Default.EvidenceAck, ct);
             return new EvidenceOutcome(EvidenceResult.Accepted, ack);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
         {
             return new EvidenceOutcome(EvidenceResult.Retry, null);
         }
@@ -224,7 +224,7 @@ public sealed class ProctorClient(HttpClient http)
             }
             return await response.Content.ReadFromJsonAsync<SignedConfig>(ProctorJsonContext.Default.SignedConfig, ct);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
         {
             return null;
         }

@@ -129,7 +129,17 @@ public sealed partial class JournalFetcher
 
             foreach (JournalFileLink file in pending.ToList())
             {
-                string? found = await FindLocalAsync(file, ct);
+                string? found;
+                try
+                {
+                    found = await FindLocalAsync(file, ct);
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    // A copy another program holds open cannot be read now; the pass fails and
+                    // RunAsync retries it.
+                    return Set(JournalStage.Failed);
+                }
                 if (found is not null)
                 {
                     // This records a copy that was already on disk, so that file is neither

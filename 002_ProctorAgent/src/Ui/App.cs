@@ -217,16 +217,28 @@ public class App : Application
             var ct = _running.Token;
             // This step replaces "Securing this machine." straight away, before the work starts.
             workbench.SetLoadingStep("Opening the challenges.");
-            await Task.Run(async () =>
+            try
             {
-                // Without lockdown support no rules are applied, and the session still starts.
-                var rules = platform.CanLockDown
-                    ? LockdownRules.For(Environment.ProcessPath ?? "", WebViewPath(), session.BrowsingProxyPort)
-                    : [];
-                // Runs on the thread pool. Anything StartAsync raises afterwards is raised off the
-                // UI thread, which is why the handlers above post to the dispatcher.
-                await session.StartAsync(rules, ct);
-            }, ct);
+                await Task.Run(async () =>
+                {
+                    // Without lockdown support no rules are applied, and the session still starts.
+                    var rules = platform.CanLockDown
+                        ? LockdownRules.For(Environment.ProcessPath ?? "", WebViewPath(), session.BrowsingProxyPort)
+                        : [];
+                    // Runs on the thread pool. Anything StartAsync raises afterwards is raised off the
+                    // UI thread, which is why the handlers above post to the dispatcher.
+                    await session.StartAsync(rules, ct);
+                }, ct);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                // Shutdown stopped the session; the handler is async void, so nothing may escape it.
+            }
+            catch (Exception ex)
+            {
+                // Logged rather than raised on the UI thread, where it would take the agent down.
+                session.Log.LogError(ex, "The session stopped.");
+            }
         };
         return login;
     }

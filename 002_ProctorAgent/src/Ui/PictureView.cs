@@ -200,7 +200,8 @@ public sealed class PictureView : DockPanel
 
         private void OnWheel(object? sender, PointerWheelEventArgs e)
         {
-            if (_bitmap is null) return;
+            // A sideways-only swipe is left to the scroller to pan.
+            if (_bitmap is null || e.Delta.Y == 0) return;
             e.Handled = true;
             // 0.8 is the inverse of 1.25, so one wheel step in and one out return to the same
             // zoom.
