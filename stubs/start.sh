@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Tries the agent here: builds the stand-in exam server (stubs/ProctorServer, not the real exam
-# server) and the agent (002_ProctorAgent), starts the stand-in on https://127.0.0.1:PORT, and
+# server) and the agent (Proctor.Agent), starts the stand-in on https://127.0.0.1:PORT, and
 # starts the agent against it the way users start it (the guardian role, without --agent). The
 # stand-in is stopped once the agent has ended.
 #
@@ -28,11 +28,11 @@ fi
 
 echo "Building the stand-in exam server and the agent..."
 dotnet build "$here/ProctorServer/ProctorServer.csproj" -nologo -v quiet
-dotnet build "$root/002_ProctorAgent/Proctor.Agent.csproj" -nologo -v quiet
+dotnet build "$root/Proctor.Agent/Proctor.Agent.csproj" -nologo -v quiet
 
 server_dll="$here/ProctorServer/bin/Debug/net10.0/ProctorServer.dll"
 server_run="$here/ProctorServer/run"
-agent="$root/002_ProctorAgent/bin/Debug/net10.0/Proctor.Agent"
+agent="$root/Proctor.Agent/bin/Debug/net10.0/Proctor.Agent"
 mkdir -p "$here/run/volume"
 
 if curl -sk -o /dev/null "$home/auth/rooms"; then

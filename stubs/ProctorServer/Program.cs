@@ -1,8 +1,8 @@
 // ProctorServer: a STAND-IN for the exam server, for running and trying the lab-exam agent
-// (002_ProctorAgent) on this machine. It is NOT the real exam server: no database, no staff
+// (Proctor.Agent) on this machine. It is NOT the real exam server: no database, no staff
 // sign-in, no hardening. Its data is plain JSON and folders beside it (data/), what it makes goes
 // to run/ (git-ignored), and sessions live in memory. It speaks exactly the contract of
-// 001_ProctorShared: every JSON body through ProctorJsonContext.Default, evidence checked with
+// Proctor.Shared: every JSON body through ProctorJsonContext.Default, evidence checked with
 // EvidenceChain, configurations signed with Ed25519 (BouncyCastle) over ConfigSigner.Canonicalise.
 //
 // Run:  dotnet run --project stubs/ProctorServer -- [--port 5443]   (stubs/start.sh runs it with the agent)
@@ -74,7 +74,7 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 var app = builder.Build();
 var log = app.Logger;
 
-// ---- The agent's calls (002_ProctorAgent/src/Net/ProctorClient.cs) ----
+// ---- The agent's calls (Proctor.Agent/src/Net/ProctorClient.cs) ----
 
 app.MapGet("/auth/rooms", () => Results.Json(exam.Rooms, ProctorJsonContext.Default.ListLabRoom));
 
