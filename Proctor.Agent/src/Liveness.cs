@@ -178,7 +178,7 @@ public static class Liveness
             var away = TimeSpan.FromMilliseconds(Math.Max(gap, board.Read(LivenessBoard.ResumeNoteAway)));
             // Only ResumeAnySuspended writes 2 here. The guardian's watch writes 1, so any value
             // other than 2 is attributed to the guardian.
-            var caller = board.Read(LivenessBoard.ResumeNoteDormant) == 2 ? "keepAliveTask" : "guardian";
+            var caller = board.Read(LivenessBoard.ResumeNoteCaller) == 2 ? "keepAliveTask" : "guardian";
             AgentSuspended?.Invoke(null, (caller, away));
         }
         else if (SelfFreeze.IsFreeze(gap))
@@ -199,10 +199,10 @@ public static class Liveness
     [SupportedOSPlatform("windows")]
     private static void CheckPeer(LivenessBoard board, PeerWatch peer, long now, long gap, int peerBeat, int peerPid, string exePath, bool agent)
     {
-        var frozenFor = board.Read(peerBeat);
+        var peerLastBeat = board.Read(peerBeat);
         // PeerWatch decides from the stale heartbeat and this loop's own gap whether the partner
         // has been quiet long enough to act on.
-        if (!peer.Observe(now, gap, frozenFor)) return;
+        if (!peer.Observe(now, gap, peerLastBeat)) return;
 
         var pid = board.Read(peerPid);
         // This acts only on a pid that is a suspended copy of this binary. A cleared slot (0) or
@@ -211,7 +211,7 @@ public static class Liveness
 
         // Time since the partner's last beat, taken before resuming while its heartbeat is still
         // stale.
-        var away = now - frozenFor;
+        var away = now - peerLastBeat;
         if (!LivenessBoard.Resume(pid)) return;
 
         // The window closing is not enough on its own to report the resume:

@@ -304,13 +304,13 @@ public sealed partial class JournalFetcher
                 return null;
             }
 
-            string target2 = FreeName(file.Name);
+            string destination = FreeName(file.Name);
             File.SetAttributes(partial, FileAttributes.Normal);
             // The move is only asked for a name that FreeName saw as free. File.Move without
             // overwrite throws IOException if the name has been taken since then, and the catch
             // below deletes the partial file.
-            File.Move(partial, target2);
-            return target2;
+            File.Move(partial, destination);
+            return destination;
         }
         catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException)
         {

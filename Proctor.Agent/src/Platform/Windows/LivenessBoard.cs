@@ -17,7 +17,7 @@ public sealed class LivenessBoard : IDisposable
     public const int GuardianHeartbeat = 3;
     public const int ResumeNoteId = 4;
     public const int ResumeNoteAway = 5;
-    public const int ResumeNoteDormant = 6;
+    public const int ResumeNoteCaller = 6;
 
     private const int Slots = 7;
 
@@ -74,7 +74,7 @@ public sealed class LivenessBoard : IDisposable
     public void NoteAgentResumed(long away, int caller)
     {
         Write(ResumeNoteAway, away);
-        Write(ResumeNoteDormant, caller);
+        Write(ResumeNoteCaller, caller);
         // The agent reacts to the id and then reads the other two, so they must be visible
         // before the id moves.
         Interlocked.MemoryBarrier();
