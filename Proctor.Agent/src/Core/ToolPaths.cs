@@ -31,8 +31,7 @@ public static class ToolPaths
         }
 
         // GetFullPath makes the result absolute even when toolsRoot is relative.
-        var path = Path.GetFullPath(Path.Combine(toolsRoot, toolId));
-        return path;
+        return Path.GetFullPath(Path.Combine(toolsRoot, toolId));
     }
 
     /// <summary>

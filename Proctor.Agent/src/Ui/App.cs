@@ -566,9 +566,9 @@ public class App : Application
     /// </summary>
     private void OnShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
     {
-        // Waits at most 3 seconds. A timeout returns false and is ignored. A failure arrives
-        // wrapped in AggregateException and is ignored too.
-        try { _session?.OnSessionEndingAsync().Wait(TimeSpan.FromSeconds(3)); }
+        // Waits at most as long as the marker itself may take. A timeout returns false and is
+        // ignored. A failure arrives wrapped in AggregateException and is ignored too.
+        try { _session?.OnSessionEndingAsync().Wait(ShutdownHandler.MarkerTimeout); }
         catch (AggregateException) { /* a failed goodbye is not a reason to stay */ }
         // The close was already accepted; nothing reopens it.
         if (_banner is not null) _banner.AllowClose = true;

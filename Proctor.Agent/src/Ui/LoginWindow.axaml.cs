@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
@@ -185,15 +186,15 @@ public partial class LoginWindow : Window
     }
 
     /// <summary>What each refusal ProctorClient throws means for the student.</summary>
-    private static string Refusal(System.Net.HttpStatusCode status) => (int)status switch
+    private static string Refusal(HttpStatusCode status) => status switch
     {
-        429 => "Too many sign-in attempts. Wait a minute, then try again.",
-        409 => "You are already signed in on another machine. Tell your invigilator.",
-        412 => "This machine is not ready for the exam. Tell your invigilator.",
-        423 => "Your sign-in is locked for this exam. Tell your invigilator.",
-        426 => "This copy of the tool is out of date. Tell your invigilator.",
-        400 => "That room is not listed for this campus. Check your campus and room.",
-        403 => "An invigilator has to let you in. Put your hand up.",
+        HttpStatusCode.TooManyRequests => "Too many sign-in attempts. Wait a minute, then try again.",
+        HttpStatusCode.Conflict => "You are already signed in on another machine. Tell your invigilator.",
+        HttpStatusCode.PreconditionFailed => "This machine is not ready for the exam. Tell your invigilator.",
+        HttpStatusCode.Locked => "Your sign-in is locked for this exam. Tell your invigilator.",
+        HttpStatusCode.UpgradeRequired => "This copy of the tool is out of date. Tell your invigilator.",
+        HttpStatusCode.BadRequest => "That room is not listed for this campus. Check your campus and room.",
+        HttpStatusCode.Forbidden => "An invigilator has to let you in. Put your hand up.",
         _ => "The exam server refused the sign-in. Tell your invigilator.",
     };
 

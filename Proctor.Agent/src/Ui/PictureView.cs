@@ -150,7 +150,7 @@ public sealed class PictureView : DockPanel
             _zoom = Math.Clamp(zoom, 0.05, 8);
             _fit = false;
             Layout();
-            ((Layoutable)_scroller).UpdateLayout();
+            _scroller.UpdateLayout();
 
             // Offsets below zero are not allowed; near the left or top edge the point under the
             // pointer may therefore drift.
