@@ -30,7 +30,7 @@ public sealed class ToolCatalogue
     /// One gate per tool id, created on first use and never removed, so two callers asking for the
     /// same tool share one fetch while different tools fetch in parallel.
     /// </summary>
-    private readonly ConcurrentDictionary<string, System.Threading.SemaphoreSlim> _gates = new();
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _gates = new();
 
     public ToolCatalogue(ToolStore store, ToolDownloader downloader, IToolLauncher launcher, EvidenceBatcher evidence, string bundleBaseUrl)
     {
@@ -47,19 +47,19 @@ public sealed class ToolCatalogue
     /// <summary>The student's work folder.</summary>
     public string WorkFolder => _store.WorkFolder;
 
-    public event System.EventHandler? Changed;
+    public event EventHandler? Changed;
 
     /// <summary>
     /// Asks the built-in picture viewer to show a picture.
     /// </summary>
-    public event System.EventHandler<PictureRequest>? PictureRequested;
+    public event EventHandler<PictureRequest>? PictureRequested;
 
     /// <summary>
     /// Make sure there is somewhere to work before the first tool asks for it.
     ///
     /// Nothing is downloaded here.
     /// </summary>
-    public async System.Threading.Tasks.Task<bool> InitialiseAsync(System.Threading.CancellationToken ct)
+    public async Task<bool> InitialiseAsync(CancellationToken ct)
     {
         Available = await _store.EnsureLayoutAsync(ct);
         Raise();
@@ -67,22 +67,23 @@ public sealed class ToolCatalogue
     }
 
     /// <summary>What to draw, with progress already attached for whatever is in flight.</summary>
-    public System.Collections.Generic.IReadOnlyList<ToolView> Views(ConfigDocument config)
+    public IReadOnlyList<ToolView> Views(ConfigDocument config)
     {
-        System.ArgumentNullException.ThrowIfNull(config);
+        ArgumentNullException.ThrowIfNull(config);
         // With no store layout every tool is hidden rather than shown in a state it cannot reach.
         if (!Available)
         {
-            return System.Array.Empty<ToolView>();
+            return Array.Empty<ToolView>();
         }
-        var views = new System.Collections.Generic.List<ToolView>();
-        views.AddRange(System.Linq.Enumerable.Select(config.Tools, t => {
+        var views = new List<ToolView>();
+        views.AddRange(config.Tools.Select(t =>
+        {
             var ready = _store.IsReady(t);
             var written = IsWrittenOff(t.Id);
             var running = _launcher.IsRunning(t.Id);
             // Progress is passed as null when no fetch is in flight for that tool.
             return ToolState.Derive(t, ready, written, running, _progress.TryGetValue(t.Id, out var p) ? p : null);
-}));
+        }));
         return views.AsReadOnly();
     }
 
@@ -90,16 +91,16 @@ public sealed class ToolCatalogue
     /// Fetch whatever enabled tool the host marked to travel ahead (`eager`), so the panel has
     /// something to show from the moment the exam opens.
     /// </summary>
-    public async System.Threading.Tasks.Task PrefetchEagerAsync(ConfigDocument config, System.Threading.CancellationToken ct)
+    public async Task PrefetchEagerAsync(ConfigDocument config, CancellationToken ct)
     {
-        System.ArgumentNullException.ThrowIfNull(config);
+        ArgumentNullException.ThrowIfNull(config);
         if (!Available)
         {
             return;
         }
         // Tools are fetched one after another, not in parallel, so eager bundles do not compete
         // for bandwidth.
-        foreach (var entry in System.Linq.Enumerable.Where(config.Tools, t => t.Eager && t.Enabled))
+        foreach (var entry in config.Tools.Where(t => t.Eager && t.Enabled))
         {
             ct.ThrowIfCancellationRequested();
             await EnsureAsync(entry, ct);
@@ -110,9 +111,9 @@ public sealed class ToolCatalogue
     /// The one thing the tools panel asks for. Fetch it if it is not here yet (showing where it has
     /// got to), then hand it to the launcher.
     /// </summary>
-    public async System.Threading.Tasks.Task<ToolStatus> EnsureAndLaunchAsync(ToolEntry entry, System.Threading.CancellationToken ct = default)
+    public async Task<ToolStatus> EnsureAndLaunchAsync(ToolEntry entry, CancellationToken ct = default)
     {
-        System.ArgumentNullException.ThrowIfNull(entry);
+        ArgumentNullException.ThrowIfNull(entry);
         if (!Available)
         {
             return ToolStatus.Absent;
@@ -134,7 +135,7 @@ public sealed class ToolCatalogue
         // not resolve that way is refused and the tool is written off.
         if (!ToolPaths.TryResolveExec(root, entry.Exec, out var exec))
         {
-            _evidence.Add(System.DateTimeOffset.UtcNow, EvidenceKind.Warning, EvidencePayload.Of(
+            _evidence.Add(DateTimeOffset.UtcNow, EvidenceKind.Warning, EvidencePayload.Of(
                 ("event", "execEscapedToolRoot"), ("tool", entry.Id), ("exec", entry.Exec)));
             WriteOff(entry.Id);
             Raise();
@@ -145,7 +146,7 @@ public sealed class ToolCatalogue
         // missing since the fetch is removed from the store and reported corrupt.
         if (ToolKinds.IsPicture(exec))
         {
-            if (!System.IO.File.Exists(exec))
+            if (!File.Exists(exec))
             {
                 RecordCorrupt(entry, "pictureMissing");
                 _store.Remove(entry);
@@ -160,13 +161,13 @@ public sealed class ToolCatalogue
         // request tries to launch again.
         if (!await _launcher.LaunchAsync(entry.Id, exec, root, ct))
         {
-            _evidence.Add(System.DateTimeOffset.UtcNow, EvidenceKind.Warning, EvidencePayload.Of(
+            _evidence.Add(DateTimeOffset.UtcNow, EvidenceKind.Warning, EvidencePayload.Of(
                 ("event", "toolLaunchFailed"), ("tool", entry.Id), ("path", exec)));
             Raise();
             return ToolStatus.Corrupt;
         }
 
-        _evidence.Add(System.DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
+        _evidence.Add(DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
             ("event", "toolLaunched"), ("tool", entry.Id), ("path", exec)));
         Raise();
         return ToolStatus.Running;
@@ -175,32 +176,32 @@ public sealed class ToolCatalogue
     /// <summary>
     /// The pictures inside a tool, arranged and titled by the entry's titles.
     /// </summary>
-    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<Cheatsheet>> PicturesInAsync(ToolEntry entry, System.Threading.CancellationToken ct)
+    public async Task<IReadOnlyList<Cheatsheet>> PicturesInAsync(ToolEntry entry, CancellationToken ct)
     {
-        System.ArgumentNullException.ThrowIfNull(entry);
+        ArgumentNullException.ThrowIfNull(entry);
         if (!Available || !entry.Enabled)
         {
-            return System.Array.Empty<Cheatsheet>();
+            return Array.Empty<Cheatsheet>();
         }
         if (await EnsureAsync(entry, ct) != ToolStatus.Ready)
         {
-            return System.Array.Empty<Cheatsheet>();
+            return Array.Empty<Cheatsheet>();
         }
         var root = ToolPaths.Root(_store.ToolsRoot, entry.Id);
         try
         {
             // Paths are made relative to the tool root before arranging, so titles in the entry
             // match the same relative names whatever the install location.
-            var relative = System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.IO.Directory.EnumerateFiles(root, "*", System.IO.SearchOption.AllDirectories), f => ToolKinds.IsPicture(f)), f => System.IO.Path.GetRelativePath(root, f));
-            var sheets = new System.Collections.Generic.List<Cheatsheet>();
+            var relative = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Where(f => ToolKinds.IsPicture(f)).Select(f => Path.GetRelativePath(root, f));
+            var sheets = new List<Cheatsheet>();
             // Arranged paths use forward slashes; they are turned back into the local separator
             // before being joined to the root.
-            sheets.AddRange(System.Linq.Enumerable.Select(Cheatsheets.Arrange(relative, entry.Titles), i => new Cheatsheet(System.IO.Path.Combine(root, i.Path.Replace('/', System.IO.Path.DirectorySeparatorChar)), i.Title)));
+            sheets.AddRange(Cheatsheets.Arrange(relative, entry.Titles).Select(i => new Cheatsheet(Path.Combine(root, i.Path.Replace('/', Path.DirectorySeparatorChar)), i.Title)));
             return sheets.AsReadOnly();
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return System.Array.Empty<Cheatsheet>();
+            return Array.Empty<Cheatsheet>();
         }
     }
 
@@ -216,7 +217,7 @@ public sealed class ToolCatalogue
         {
             return null;
         }
-        _evidence.Add(System.DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
+        _evidence.Add(DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
             ("event", "pictureOpened"), ("tool", entry.Id), ("path", path), ("viewer", "builtIn")));
         return path;
     }
@@ -233,7 +234,7 @@ public sealed class ToolCatalogue
             return false;
         }
         var opened = _launcher.OpenFile(path);
-        _evidence.Add(System.DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
+        _evidence.Add(DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
             ("event", "pictureOpened"), ("tool", entry.Id), ("path", path), ("viewer", opened ? "windows" : "none")));
         return opened;
     }
@@ -242,7 +243,7 @@ public sealed class ToolCatalogue
     /// own enabled root, be there, be a picture.</summary>
     private string? Checked(ToolEntry entry, string fullPath)
     {
-        System.ArgumentNullException.ThrowIfNull(entry);
+        ArgumentNullException.ThrowIfNull(entry);
         // IsReady is checked but no fetch is started here; a picture from a tool not yet on disk
         // simply opens nothing.
         if (!entry.Enabled || !_store.IsReady(entry) || !ToolKinds.IsPicture(fullPath))
@@ -252,22 +253,22 @@ public sealed class ToolCatalogue
         var root = ToolPaths.Root(_store.ToolsRoot, entry.Id);
         // The caller's full path is reduced to a relative one and resolved again through
         // TryResolveExec, so a path outside the root fails the same way a bad exec does.
-        var relative = System.IO.Path.GetRelativePath(root, fullPath);
-        return ToolPaths.TryResolveExec(root, relative, out var exec) && System.IO.File.Exists(exec) ? exec : null;
+        var relative = Path.GetRelativePath(root, fullPath);
+        return ToolPaths.TryResolveExec(root, relative, out var exec) && File.Exists(exec) ? exec : null;
     }
 
     private void OpenPicture(ToolEntry entry, string fullPath, string root)
     {
-        _evidence.Add(System.DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
+        _evidence.Add(DateTimeOffset.UtcNow, EvidenceKind.Info, EvidencePayload.Of(
             ("event", "pictureOpened"), ("tool", entry.Id), ("path", fullPath), ("viewer", "builtIn")));
         PictureRequested?.Invoke(this, new PictureRequest(entry.Id, entry.Label, fullPath, root));
     }
 
-    private async System.Threading.Tasks.Task<ToolStatus> EnsureAsync(ToolEntry entry, System.Threading.CancellationToken ct)
+    private async Task<ToolStatus> EnsureAsync(ToolEntry entry, CancellationToken ct)
     {
         // The ready check sits inside the gate so a second caller waiting here sees the first
         // caller's finished extraction and returns Ready instead of fetching again.
-        var gate = _gates.GetOrAdd(entry.Id, _ => new System.Threading.SemaphoreSlim(1, 1));
+        var gate = _gates.GetOrAdd(entry.Id, _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync(ct);
         try
         {
@@ -289,7 +290,7 @@ public sealed class ToolCatalogue
                 // Progress callbacks may arrive on a captured context after FetchAsync has moved
                 // on, even after the finally below has removed the entry; a report only updates an
                 // entry that is still there, so a late one cannot bring the bar back.
-                var progress = new System.Progress<double>(p => { if (_progress.TryGetValue(entry.Id, out var was) && _progress.TryUpdate(entry.Id, p, was)) Raise(); });
+                var progress = new Progress<double>(p => { if (_progress.TryGetValue(entry.Id, out var was) && _progress.TryUpdate(entry.Id, p, was)) Raise(); });
                 var fetched = await _downloader.FetchAsync(entry, _bundleBaseUrl, progress, ct);
                 if (fetched is FetchResult.Corrupt)
                 {
@@ -347,20 +348,18 @@ public sealed class ToolCatalogue
     {
         _corruptCount.AddOrUpdate(entry.Id, 1, (_, n) => n + 1);
         // The reason is one of the fixed wordings passed above and nothing else.
-        _evidence.Add(System.DateTimeOffset.UtcNow, EvidenceKind.Warning, EvidencePayload.Of(
+        _evidence.Add(DateTimeOffset.UtcNow, EvidenceKind.Warning, EvidencePayload.Of(
             ("event", "toolCorrupt"), ("tool", entry.Id), ("reason", reason), ("sha256", entry.Sha256)));
     }
 
     private void Raise()
     {
-        Changed?.Invoke(this, System.EventArgs.Empty);
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>
     /// One picture inside an enabled tool's folder: `FullPath` is the file, and `Title` is what the
     /// tab strip shows instead of the file name.
     /// </summary>
-    /// <param name="FullPath"></param>
-    /// <param name="Title"></param>
     public sealed record Cheatsheet(string FullPath, string Title);
 }

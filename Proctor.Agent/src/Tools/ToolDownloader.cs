@@ -23,23 +23,23 @@ public enum FetchResult
 /// </summary>
 public sealed class ToolDownloader
 {
-    private System.Net.Http.HttpClient _http;
+    private HttpClient _http;
     private ToolStore _store;
-    public ToolDownloader(System.Net.Http.HttpClient http, ToolStore store)
+    public ToolDownloader(HttpClient http, ToolStore store)
     {
         _http = http;
         _store = store;
     }
 
-    public async System.Threading.Tasks.Task<FetchResult> FetchAsync(ToolEntry entry, string baseUrl, System.IProgress<double> progress, System.Threading.CancellationToken ct)
+    public async Task<FetchResult> FetchAsync(ToolEntry entry, string baseUrl, IProgress<double> progress, CancellationToken ct)
     {
-        System.ArgumentNullException.ThrowIfNull(entry);
-        System.ArgumentException.ThrowIfNullOrWhiteSpace(baseUrl);
+        ArgumentNullException.ThrowIfNull(entry);
+        ArgumentException.ThrowIfNullOrWhiteSpace(baseUrl);
 
         // The archive name comes from the pinned hash, so a changed hash in the config never
         // reuses an older release's file.
         var archive = ToolPaths.ArchiveFile(_store.ToolsRoot, entry.Sha256);
-        if (System.IO.File.Exists(archive))
+        if (File.Exists(archive))
         {
             if (await HashMatchesAsync(archive, entry.Sha256, ct))
             {
@@ -57,8 +57,8 @@ public sealed class ToolDownloader
             return FetchResult.NoSpace;
         }
 
-        if (!System.Uri.TryCreate(baseUrl, System.UriKind.Absolute, out var root) ||
-            !System.Uri.TryCreate(root, entry.Chunk, out var payload))
+        if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var root) ||
+            !Uri.TryCreate(root, entry.Chunk, out var payload))
         {
             return FetchResult.Unreachable;
         }
@@ -70,10 +70,10 @@ public sealed class ToolDownloader
 
         try
         {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(archive)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(archive)!);
             // Headers-only completion lets the body stream straight to disk instead of being
             // buffered whole in memory.
-            using var response = await _http.GetAsync(payload, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, ct);
+            using var response = await _http.GetAsync(payload, HttpCompletionOption.ResponseHeadersRead, ct);
             if (!response.IsSuccessStatusCode)
             {
                 return FetchResult.Unreachable;
@@ -84,7 +84,7 @@ public sealed class ToolDownloader
 
             await using (var source = await response.Content.ReadAsStreamAsync(ct))
             {
-                await using (var target = System.IO.File.Create(archive))
+                await using (var target = File.Create(archive))
                 {
                     await CopyWithProgressAsync(source, target, total, progress, ct);
                 }
@@ -98,13 +98,13 @@ public sealed class ToolDownloader
             }
             return FetchResult.Ok;
         }
-        catch (System.Exception ex) when (ex is System.Net.Http.HttpRequestException or System.IO.IOException)
+        catch (Exception ex) when (ex is HttpRequestException or IOException)
         {
             // A dropped connection or a failed write: leave no half-payload behind.
             TryDelete(archive);
             return FetchResult.Unreachable;
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             // A cancelled download is deleted before rethrowing so the next attempt never hashes a
             // truncated file.
@@ -113,7 +113,7 @@ public sealed class ToolDownloader
         }
     }
 
-    private static async System.Threading.Tasks.Task CopyWithProgressAsync(System.IO.Stream source, System.IO.Stream target, long total, System.IProgress<double>? progress, System.Threading.CancellationToken ct)
+    private static async Task CopyWithProgressAsync(Stream source, Stream target, long total, IProgress<double>? progress, CancellationToken ct)
     {
         var buffer = new byte[81920];
         long copied = 0;
@@ -128,27 +128,27 @@ public sealed class ToolDownloader
             {
                 // Whole percent only — one progress event per chunk over a fast connection is a
                 // progress bar the student cannot read.
-                var percent = (int)System.Math.Min(100, copied * 100 / total);
+                var percent = (int)Math.Min(100, copied * 100 / total);
                 if (percent != reported)
                 {
                     reported = percent;
-                    progress?.Report(System.Math.Min(1d, (double)copied / total));
+                    progress?.Report(Math.Min(1d, (double)copied / total));
                 }
             }
         }
     }
 
-    private static async System.Threading.Tasks.Task<bool> HashMatchesAsync(string path, string expected, System.Threading.CancellationToken ct)
+    private static async Task<bool> HashMatchesAsync(string path, string expected, CancellationToken ct)
     {
         try
         {
-            await using var stream = System.IO.File.OpenRead(path);
+            await using var stream = File.OpenRead(path);
             var hash = await SHA256.HashDataAsync(stream, ct);
             // The comparison ignores case, so a pinned hash written in upper-case hex still
             // matches.
-            return System.Convert.ToHexStringLower(hash).Equals(expected, System.StringComparison.OrdinalIgnoreCase);
+            return Convert.ToHexStringLower(hash).Equals(expected, StringComparison.OrdinalIgnoreCase);
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A file that cannot be read counts as a mismatch, which leads the caller to delete it
             // and download again.
@@ -164,15 +164,15 @@ public sealed class ToolDownloader
     {
         try
         {
-            if (System.IO.File.Exists(path))
+            if (File.Exists(path))
             {
-                System.IO.File.Delete(path);
+                File.Delete(path);
             }
         }
-        catch (System.IO.IOException)
+        catch (IOException)
         {
         }
-        catch (System.UnauthorizedAccessException)
+        catch (UnauthorizedAccessException)
         {
         }
     }
