@@ -4,8 +4,8 @@ using Proctor.Shared;
 
 namespace Proctor.Agent;
 
-/// <summary>Heartbeat every 10 s (FRS §7) and flush the rate-limited evidence batch on the same beat (FRS
-/// §3.4, §7.1) — one POST each, so an idle agent costs one small request.</summary>
+/// <summary>Heartbeat every 10 s and flush the rate-limited evidence batch on the same beat — one
+/// POST each, so an idle agent costs one small request.</summary>
 public sealed class AgentLoop
 {
     public static readonly TimeSpan Interval = TimeSpan.FromSeconds(10);
@@ -36,15 +36,15 @@ public sealed class AgentLoop
     /// <summary>Executes commands from the heartbeat responses; absent, they are ignored.</summary>
     public IAgentActions? Actions { get; set; }
 
-    /// <summary>Refreshes the configuration when a heartbeat reports a newer <c>configRev</c> than the held one
-    /// (FRS §5.7, §5.15). The delegate owns applying the result; absent, a newer revision is ignored. A failure
-    /// is recorded in evidence.</summary>
+    /// <summary>Refreshes the configuration when a heartbeat reports a newer <c>configRev</c> than the held
+    /// one. The delegate owns applying the result; absent, a newer revision is ignored. A failure is
+    /// recorded in evidence.</summary>
     public Func<int, CancellationToken, Task>? RefreshConfig { get; set; }
 
-    /// <summary>The effective session end from every heartbeat response (<c>Heartbeat.effectiveEnd</c>, FRS §5.16).</summary>
+    /// <summary>The effective session end from every heartbeat response (<c>effectiveEnd</c>).</summary>
     public Action<DateTimeOffset>? EffectiveEndSeen { get; set; }
 
-    /// <summary>Pushed after every heartbeat — the countdown and the state word (AC-085) on screen.</summary>
+    /// <summary>Pushed after every heartbeat — the countdown and the state word on screen.</summary>
     public event EventHandler<BannerView>? BannerChanged;
 
     /// <summary>Beats on every interval until cancelled or a beat fails.</summary>

@@ -3,11 +3,10 @@ using System.Reflection;
 namespace Proctor.Agent;
 
 /// <summary>Command-line options. The default config key is read from the assembly metadata
-/// <c>ConfigPublicKey</c>; <c>--config-key</c> overrides it (FRS §5.7).</summary>
-/// <param name="SupervisorPid">The parent supervisor's pid (<c>--supervisor-pid</c>, Spec §2.5) — supervisor
-/// mode; null in the loop modes and the console loop.</param>
-/// <param name="Forwarded">Supervisor mode: the permitted options copied to the vetted child's command line
-/// (Spec §2.5.2).</param>
+/// <c>ConfigPublicKey</c>; <c>--config-key</c> overrides it.</summary>
+/// <param name="SupervisorPid">The guardian's pid (<c>--supervisor-pid</c>), which it starts the agent
+/// with; null otherwise.</param>
+/// <param name="Forwarded">The options every relaunch carries over (<see cref="Supervisor.Overrides"/>).</param>
 public sealed record AgentOptions(string ServerBaseUrl, string ConfigPublicKey, string BundleBaseUrl,
     string ToolVolume, int? SupervisorPid = null, IReadOnlyList<string>? Forwarded = null)
 {

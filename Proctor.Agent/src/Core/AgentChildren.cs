@@ -11,7 +11,7 @@ using System.Collections.Concurrent;
 /// <para>
 /// A static rather than a parameter threaded through WatchProcessesAsync -> ProcessWatcher.RunAsync
 /// -> the scanner: the watcher is platform-specific and every spawn site lives in a different class
-/// (Supervisor, NativeTools, HostedApp, WindowsPlatformServices).
+/// (Supervisor, ProcessToolLauncher, SystemTool, WindowsPlatformServices).
 /// </para>
 /// <para>
 /// Ids are added at spawn and never removed.

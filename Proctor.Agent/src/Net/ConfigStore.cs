@@ -15,8 +15,8 @@ public sealed class ConfigStore
 {
     /// <summary>
     /// The closed posture, current until a config arrives. Nothing is allowed and the launcher
-    /// is disabled, exactly as agent_design.md §3 specifies, not merely because the server is
-    /// unreachable. A monitored machine that cannot be told what to permit permits nothing.
+    /// is disabled by design, not merely because the server is unreachable. A monitored machine
+    /// that cannot be told what to permit permits nothing.
     /// </summary>
     private static readonly ConfigDocument Closed = new(
         EventId: Guid.Empty,

@@ -3,8 +3,8 @@ namespace Proctor.Agent.Net;
 using Proctor.Shared;
 
 /// <summary>
-/// What the evidence upload produced. <see cref="Ack"/> is meaningful only when
-/// <see cref="Outcome"/> is <see cref="EvidenceResult.Accepted"/>.
+/// What the evidence upload produced. <see cref="EvidenceOutcome.Ack"/> is meaningful only when
+/// <see cref="EvidenceOutcome.Outcome"/> is <see cref="EvidenceResult.Accepted"/>.
 /// </summary>
 public enum EvidenceResult
 {

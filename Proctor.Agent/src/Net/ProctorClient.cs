@@ -19,12 +19,11 @@ public enum WorkSnapshotResult
 /// </summary>
 public sealed class ProctorClient(HttpClient http)
 {
-    public HttpClient Http { get; } = http; // The AuthSessionSource shares this one handler with the login call, exposed for that wiring.
+    public HttpClient Http { get; } = http; // The tool and journal downloads share this one handler, exposed for that wiring.
 
     /// <exception cref="HttpRequestException">
-    /// Refusal, which differs from silence. 409 <see cref="ApiErrors.AlreadyIn"/> means a live
-    /// candidate session exists elsewhere; 426 <see cref="ApiErrors.AgentOutdated"/> means this
-    /// build predates the Server's minimum. Both carry on the response and surface as
+    /// Refusal, which differs from silence. 409 (already in) means a live candidate session
+    /// exists elsewhere; 426 (agent outdated) means this build predates the Server's minimum. Both carry on the response and surface as
     /// <see cref="HttpRequestException.StatusCode"/>.
     /// </exception>
     public async Task<LoginResponse?> LoginAsync(LoginRequest request, CancellationToken ct)
