@@ -17,14 +17,7 @@ public enum PanelItemKind
 /// Which slot a panel row fills: a site, a tool, an installed application, the Pictures card
 /// or a heading.
 /// </summary>
-public sealed record PanelSlot(PanelItemKind Kind, string Key, string Id)
-{
-    public PanelItemKind Kind { get; } = Kind;
-
-    public string Key { get; } = Key;
-
-    public string Id { get; } = Id;
-}
+public sealed record PanelSlot(PanelItemKind Kind, string Key, string Id);
 
 /// <summary>
 /// Pure panel ordering. Takes explicit orders, defaults to compute from config.
@@ -271,10 +264,5 @@ public static class Cheatsheets
     /// </summary>
     public static string Normalise(string path) => path.Replace('\\', '/').TrimStart('/');
 
-    public sealed record Item(string Path, string Title)
-    {
-        public string Path { get; } = Path;
-
-        public string Title { get; } = Title;
-    }
+    public sealed record Item(string Path, string Title);
 }

@@ -47,10 +47,7 @@ public sealed record LiveRule(string Store, string Id, string Raw)
     public string Describe() => (Name.Length > 0 ? Name : Id) + (App.Length > 0 ? " for " + App : " for any program");
 }
 
-public sealed record FirewallSnapshot(IReadOnlyList<ProfilePolicy> Profiles, IReadOnlyList<LiveRule> Rules)
-{
-    public IReadOnlyList<ProfilePolicy> Profiles { get; } = Profiles;
-}
+public sealed record FirewallSnapshot(IReadOnlyList<ProfilePolicy> Profiles, IReadOnlyList<LiveRule> Rules);
 
 public static class FirewallDigest
 {
