@@ -35,7 +35,7 @@ using System.Text.Json.Serialization;
 // the generator won't emit metadata for `List<T>` and runtime calls to
 // `JsonSerializer.Serialize<List<SiteEntry>>` (and friends) throw
 // System.NotSupportedException.
-[JsonSerializable(typeof(System.Collections.Generic.List<SiteEntry>))]
-[JsonSerializable(typeof(System.Collections.Generic.List<ToolEntry>))]
-[JsonSerializable(typeof(System.Collections.Generic.List<LabRoom>))]
+[JsonSerializable(typeof(List<SiteEntry>))]
+[JsonSerializable(typeof(List<ToolEntry>))]
+[JsonSerializable(typeof(List<LabRoom>))]
 public sealed partial class ProctorJsonContext : JsonSerializerContext;
